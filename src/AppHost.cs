@@ -15,7 +15,6 @@ using static EM.Common.Logger.Logging;
 using EM.CallBiz.Priority.BL;
 using EM.CallBiz.Priority.BL.Service;
 using EM.CallBiz.Priority.Entities;
-using EM.CallBiz.Priority.Common;
 using EM.ServiceInterfaces;
 
 using System.Collections.Generic;
@@ -141,8 +140,6 @@ namespace EM.HostSvc
 				                         ref svcName, 
 										 ref svcDir,
 										 ref configPath);
-			// Set configuration name
-			_configName = configPath;
 			//
 			// Search Standard parameters
 			//
@@ -179,6 +176,8 @@ namespace EM.HostSvc
                 // reads use configPath.
                 configPath = configFile;
 			}
+			// Set configuration name
+			_configName = configPath;
 
 			// Init service name
 			svcExe		= svcName + ".exe";
