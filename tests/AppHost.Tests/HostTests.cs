@@ -47,6 +47,8 @@ namespace EM.HostSvc.Tests
         public void RunProcess_InitFailure_SkipsStartAndSignalsTheStop()
         {
             string log = StartLog("normal");
+            // Console mode sets no stop routine.
+            SingletonT<StopProcessHandler>.Instance.OnStopRoutine = null;
 
             AppHost.RunProcess(new string[0], null);
 
