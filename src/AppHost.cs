@@ -129,7 +129,7 @@ namespace EM.HostSvc
 		{
 			string svcName		= string.Empty;
 			string svcExe		= string.Empty;
-			string svcDir		= string.Empty;
+			string svcFile		= string.Empty;
 			string svcObj		= typeof(AppHost).Name;
 
 			string configPath   = string.Empty;
@@ -138,7 +138,7 @@ namespace EM.HostSvc
 			AppHostSupport.SplitExecPath(null, 
 				                         ref DirectoryName, 
 				                         ref svcName, 
-										 ref svcDir,
+										 ref svcFile,
 										 ref configPath);
 			//
 			// Search Standard parameters

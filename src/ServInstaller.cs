@@ -59,14 +59,12 @@ namespace EM.HostSvc
 				//
 				// Path on service name
 				//
-				string serviceName		= "";
+				string directoryName	= "";
 				string svcLib			= "";
 				string svcExe			= "";
 				string configPath		= "";
 
-				// The local names do not line up with AppHost.Main's call. The second ref here
-				// receives what later becomes the default service name.
-				AppHostSupport.SplitExecPath(Assembly.GetExecutingAssembly(), ref serviceName, 
+				AppHostSupport.SplitExecPath(Assembly.GetExecutingAssembly(), ref directoryName, 
 										                                      ref svcLib, 
 																              ref svcExe,
 																              ref configPath);
@@ -92,7 +90,7 @@ namespace EM.HostSvc
 				AppHostSupport.InitSupport(new FileDefParameters(homeDir, 
 				                                                 svcLib + "_", 
 				                                                 "log"),
-				                           serviceName, 
+				                           directoryName, 
                                            new Logging.RegisterSupport(Logging.RegLog));
 
                 // These defaults apply when a key is missing or empty. For a value "X" they give
